@@ -1,0 +1,330 @@
+using System;
+using System.ComponentModel;
+using System.Data;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+
+namespace evveVo
+{
+    public class frmMain : Form
+    {
+        private IContainer components;
+        private Label lblShow;
+        private static string CstrNsName;
+        private string cstrSite;
+        private int ciDownNum;
+        private int ciTotal;
+        private DataTable dtProList;
+        private string strUpdatePath;
+        private bool cblNoPro;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && this.components != null)
+                this.components.Dispose();
+            base.Dispose(disposing);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void InitializeComponent()
+        {
+            ComponentResourceManager componentResourceManager = new ComponentResourceManager(typeof(frmMain));
+            this.lblShow = new Label();
+            this.SuspendLayout();
+            this.lblShow.AutoSize = true;
+            this.lblShow.Location = new Point(68, 22);
+            this.lblShow.Name = StringDecoder.D75ygOBQH(154);
+            this.lblShow.Size = new Size(83, 12);
+            this.lblShow.TabIndex = 0;
+            this.lblShow.Text = StringDecoder.D75ygOBQH(172);
+            this.lblShow.TextAlign = ContentAlignment.TopCenter;
+            this.AutoScaleDimensions = new SizeF(6f, 12f);
+            this.AutoScaleMode = AutoScaleMode.Font;
+            this.ClientSize = new Size(230, 56);
+            this.Controls.Add((Control)this.lblShow);
+            this.Icon = (Icon)componentResourceManager.GetObject(StringDecoder.D75ygOBQH(192));
+            this.MaximizeBox = false;
+            this.MinimizeBox = false;
+            this.Name = StringDecoder.D75ygOBQH(216);
+            this.ShowInTaskbar = false;
+            this.StartPosition = FormStartPosition.CenterScreen;
+            this.Text = StringDecoder.D75ygOBQH(234);
+            this.WindowState = FormWindowState.Minimized;
+            this.Load += new EventHandler(this.frmMain_Load);
+            this.ResumeLayout(false);
+            this.PerformLayout();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public frmMain()
+        {
+            this.components = (IContainer)null;
+            this.cstrSite = StringDecoder.D75ygOBQH(266);
+            this.ciDownNum = 0;
+            this.ciTotal = 0;
+            this.dtProList = (DataTable)null;
+            this.strUpdatePath = Application.StartupPath + StringDecoder.D75ygOBQH(310);
+            this.cblNoPro = false;
+            this.InitializeComponent();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void frmMain_Load(object sender, EventArgs e)
+        {
+            try
+            {
+                if (!Directory.Exists(this.strUpdatePath))
+                    Directory.CreateDirectory(this.strUpdatePath);
+                if (this.CheckNeedUpdate())
+                {
+                    if (Process.GetProcessesByName(StringDecoder.D75ygOBQH(328)).Length > 0)
+                        Application.Exit();
+                    foreach (string str1 in Directory.GetFiles(this.strUpdatePath, StringDecoder.D75ygOBQH(344), SearchOption.AllDirectories))
+                    {
+                        string path = str1;
+                        if (new FileInfo(path).Name != StringDecoder.D75ygOBQH(354))
+                        {
+                            string str2 = path.Replace(this.strUpdatePath, Application.StartupPath);
+                            string str3 = str2.Substring(0, str2.LastIndexOf(StringDecoder.D75ygOBQH(372)));
+                            if (!Directory.Exists(str3))
+                                Directory.CreateDirectory(str3);
+                            System.IO.File.Copy(path, str2, true);
+                        }
+                    }
+                    Directory.Delete(this.strUpdatePath, true);
+                    Directory.CreateDirectory(this.strUpdatePath);
+                }
+                if (!pubfunc.getWebStatusCode(this.cstrSite))
+                {
+                    int num = (int)MessageBox.Show(StringDecoder.D75ygOBQH(378), StringDecoder.D75ygOBQH(398), MessageBoxButtons.OK);
+                    Application.Exit();
+                }
+                string webHtml = pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(442)));
+                if (webHtml != "")
+                {
+                    string xmlString = webHtml.Substring(webHtml.IndexOf(StringDecoder.D75ygOBQH(478)), webHtml.IndexOf(StringDecoder.D75ygOBQH(506)) - webHtml.IndexOf(StringDecoder.D75ygOBQH(478)) + 13);
+                    this.dtProList = pubfunc.getDtFromXMLString(xmlString);
+                    if (this.dtProList != null && this.dtProList.Rows.Count > 0)
+                    {
+                        this.dtProList.Columns.Add(StringDecoder.D75ygOBQH(536));
+                        this.ciTotal = this.dtProList.Rows.Count;
+                        for (int iNum = 0; iNum < this.ciTotal; ++iNum)
+                        {
+                            string path = Application.StartupPath + this.dtProList.Rows[iNum][StringDecoder.D75ygOBQH(554)].ToString() + StringDecoder.D75ygOBQH(372) + this.dtProList.Rows[iNum][StringDecoder.D75ygOBQH(568)].ToString();
+                            string md5HashFromFile = pubfunc.getMD5HashFromFile(path);
+                            this.dtProList.Rows[iNum][StringDecoder.D75ygOBQH(536)] = (object)md5HashFromFile;
+                        }
+                        this.StartMain();
+                        this.beginDownload();
+                    }
+                    else
+                    {
+                        this.StartMain();
+                        pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(582) + CstrNsName + StringDecoder.D75ygOBQH(616)));
+                        Application.Exit();
+                    }
+                }
+                else
+                {
+                    this.StartMain();
+                    pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(582) + CstrNsName + StringDecoder.D75ygOBQH(680)));
+                    Application.Exit();
+                }
+            }
+            catch (System.Exception ex)
+            {
+                this.StartMain();
+                pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(582) + CstrNsName + StringDecoder.D75ygOBQH(764) + ex.Message));
+                Application.Exit();
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool CheckNeedUpdate()
+        {
+            bool flag = false;
+            if (System.IO.File.Exists(this.strUpdatePath + StringDecoder.D75ygOBQH(798)))
+                flag = true;
+            return flag;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void beginDownload()
+        {
+            string path = Application.StartupPath + this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(554)].ToString() + StringDecoder.D75ygOBQH(372) + this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(568)].ToString();
+            string strFileName = Application.StartupPath + StringDecoder.D75ygOBQH(310) + this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(554)].ToString() + StringDecoder.D75ygOBQH(372) + this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(568)].ToString();
+            if (!blPathInFolder(Application.StartupPath, path) || !blPathInFolder(this.strUpdatePath, strFileName))
+            {
+                this.endDownload();
+                return;
+            }
+            if (System.IO.File.Exists(path))
+            {
+                FileInfo fileInfo = new FileInfo(path);
+                if (this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(568)].ToString() == StringDecoder.D75ygOBQH(818) && fileInfo.Length > 0L)
+                    this.endDownload();
+                else if (this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(536)].ToString() == this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(838)].ToString() && fileInfo.Length.ToString() == this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(850)].ToString())
+                    this.endDownload();
+                else
+                    this.downloadFile(this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(868)].ToString(), strFileName);
+            }
+            else
+                this.downloadFile(this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(868)].ToString(), strFileName);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static bool blPathInFolder(string strFolder, string strPath)
+        {
+            try
+            {
+                string strBase = Path.GetFullPath(strFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                return Path.GetFullPath(strPath).StartsWith(strBase, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (System.Exception)
+            {
+                return false;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void downloadFile(string strURL, string strFileName)
+        {
+            WebClient webClient = new WebClient();
+            try
+            {
+                webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(this.wc_DownloadFileCompleted);
+                string str = strFileName.Substring(0, strFileName.LastIndexOf(StringDecoder.D75ygOBQH(372)));
+                if (!Directory.Exists(str))
+                    Directory.CreateDirectory(str);
+                webClient.DownloadFileAsync(new Uri(strURL), strFileName);
+            }
+            catch (System.Exception ex)
+            {
+                string str = strURL + StringDecoder.D75ygOBQH(880) + strFileName;
+                pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(582) + CstrNsName + StringDecoder.D75ygOBQH(886) + str + StringDecoder.D75ygOBQH(918) + ex.Message));
+                Application.Exit();
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                string str = "";
+                pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(582) + CstrNsName + StringDecoder.D75ygOBQH(924) + str + StringDecoder.D75ygOBQH(918) + e.Error.Message));
+                Application.Exit();
+            }
+            else
+                this.endDownload();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void endDownload()
+        {
+            ++this.ciDownNum;
+            if (this.ciDownNum >= this.ciTotal)
+            {
+                string[] files = Directory.GetFiles(this.strUpdatePath, StringDecoder.D75ygOBQH(344), SearchOption.AllDirectories);
+                if (files.Length > 0)
+                {
+                    System.IO.File.Create(this.strUpdatePath + StringDecoder.D75ygOBQH(798)).Close();
+                    if (this.cblNoPro)
+                    {
+                        foreach (string str1 in files)
+                        {
+                            string path = str1;
+                            if (new FileInfo(path).Name != StringDecoder.D75ygOBQH(354))
+                            {
+                                string str2 = path.Replace(this.strUpdatePath, Application.StartupPath);
+                                string str3 = str2.Substring(0, str2.LastIndexOf(StringDecoder.D75ygOBQH(372)));
+                                if (!Directory.Exists(str3))
+                                    Directory.CreateDirectory(str3);
+                                System.IO.File.Copy(path, str2, true);
+                            }
+                        }
+                        Directory.Delete(this.strUpdatePath, true);
+                        Directory.CreateDirectory(this.strUpdatePath);
+                        this.StartMain();
+                    }
+                }
+                Application.Exit();
+            }
+            else
+                this.beginDownload();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void StartMain()
+        {
+            if (this.blNeedFlashUpdate())
+            {
+                int num = (int)MessageBox.Show(StringDecoder.D75ygOBQH(980), StringDecoder.D75ygOBQH(398), MessageBoxButtons.OK);
+                if (System.IO.File.Exists(Application.StartupPath + StringDecoder.D75ygOBQH(1054)))
+                {
+                    Process process = new Process();
+                    process.StartInfo.UseShellExecute = false;
+                    process.StartInfo.FileName = Application.StartupPath + StringDecoder.D75ygOBQH(1054);
+                    process.StartInfo.CreateNoWindow = true;
+                    process.StartInfo.Verb = StringDecoder.D75ygOBQH(1078);
+                    process.Start();
+                }
+                else
+                    Process.Start(StringDecoder.D75ygOBQH(1092));
+                Application.Exit();
+            }
+            else if (System.IO.File.Exists(Application.StartupPath + StringDecoder.D75ygOBQH(1170)))
+            {
+                Process process = new Process();
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.FileName = Application.StartupPath + StringDecoder.D75ygOBQH(1170);
+                process.StartInfo.CreateNoWindow = true;
+                process.StartInfo.Verb = StringDecoder.D75ygOBQH(1078);
+                process.Start();
+            }
+            else
+            {
+                this.cblNoPro = true;
+                this.WindowState = FormWindowState.Normal;
+                this.ShowInTaskbar = true;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool blNeedFlashUpdate()
+        {
+            bool flag = false;
+            try
+            {
+                if (pubfunc.blRegSubKeyNameIsExists(Microsoft.Win32.Registry.LocalMachine, StringDecoder.D75ygOBQH(1196), StringDecoder.D75ygOBQH(1276)))
+                {
+                    string regValue = pubfunc.getRegValue(Microsoft.Win32.Registry.LocalMachine, StringDecoder.D75ygOBQH(1196), StringDecoder.D75ygOBQH(1276));
+                    char[] chArray = StringDecoder.D75ygOBQH(1294).ToCharArray();
+                    string[] strArray = regValue.Split(chArray);
+                    int int32 = Convert.ToInt32(strArray[0]);
+                    if (int32 < 12)
+                        flag = true;
+                }
+                else
+                    flag = true;
+            }
+            catch
+            {
+                flag = true;
+            }
+            return flag;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static frmMain()
+        {
+            CstrNsName = MethodBase.GetCurrentMethod().DeclaringType.Namespace;
+        }
+    }
+}
