@@ -85,7 +85,10 @@ namespace evveVo
                 if (this.CheckNeedUpdate())
                 {
                     if (Process.GetProcessesByName(StringDecoder.D75ygOBQH(328)).Length > 0)
+                    {
                         Application.Exit();
+                        return;
+                    }
                     foreach (string str1 in Directory.GetFiles(this.strUpdatePath, StringDecoder.D75ygOBQH(344), SearchOption.AllDirectories))
                     {
                         string path = str1;
@@ -105,6 +108,7 @@ namespace evveVo
                 {
                     int num = (int)MessageBox.Show(StringDecoder.D75ygOBQH(378), StringDecoder.D75ygOBQH(398), MessageBoxButtons.OK);
                     Application.Exit();
+                    return;
                 }
                 string webHtml = pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(442)));
                 if (webHtml != "")
@@ -216,6 +220,7 @@ namespace evveVo
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             if (e.Error != null)
             {
                 string str = "";

@@ -65,11 +65,11 @@ namespace evveVo
             {
                 WebRequest myRequest = WebRequest.CreateDefault(new Uri(strurl));
                 myRequest.Timeout = 100000;
-                WebResponse myResponse = myRequest.GetResponse();
-                StreamReader sr = new StreamReader(myResponse.GetResponseStream(), Encoding.GetEncoding(strcoding));
-                strHtml = sr.ReadToEnd();
-                if (myResponse != null)
-                    myResponse.Close();
+                using (WebResponse myResponse = myRequest.GetResponse())
+                using (StreamReader sr = new StreamReader(myResponse.GetResponseStream(), Encoding.GetEncoding(strcoding)))
+                {
+                    strHtml = sr.ReadToEnd();
+                }
             }
             catch
             {
@@ -84,11 +84,11 @@ namespace evveVo
             {
                 WebRequest myRequest = WebRequest.CreateDefault(new Uri(strurl));
                 myRequest.Timeout = 100000;
-                WebResponse myResponse = myRequest.GetResponse();
-                StreamReader sr = new StreamReader(myResponse.GetResponseStream(), Encoding.UTF8);
-                strHtml = sr.ReadToEnd();
-                if (myResponse != null)
-                    myResponse.Close();
+                using (WebResponse myResponse = myRequest.GetResponse())
+                using (StreamReader sr = new StreamReader(myResponse.GetResponseStream(), Encoding.UTF8))
+                {
+                    strHtml = sr.ReadToEnd();
+                }
             }
             catch
             {
@@ -233,10 +233,12 @@ namespace evveVo
             string strMd5 = "";
             try
             {
-                FileStream file = new FileStream(fileName, FileMode.Open);
-                System.Security.Cryptography.MD5 md5 = new MD5CryptoServiceProvider();
-                byte[] retVal = md5.ComputeHash(file);
-                file.Close();
+                byte[] retVal;
+                using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    System.Security.Cryptography.MD5 md5 = new MD5CryptoServiceProvider();
+                    retVal = md5.ComputeHash(file);
+                }
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < retVal.Length; i++)
                 {
@@ -279,7 +281,7 @@ namespace evveVo
             bool bl = false;
             try
             {
-                RegistryKey hklm = root.OpenSubKey(strSubKey, true);
+                RegistryKey hklm = root.OpenSubKey(strSubKey);
                 if (hklm != null)
                 {
                     Object ovalue = hklm.GetValue(strName);
@@ -299,8 +301,10 @@ namespace evveVo
 
         public static string getRegValue(RegistryKey root, string strSubKey, string strName)
         {
-            RegistryKey hklm = root.OpenSubKey(strSubKey, true);
-            return hklm.GetValue(strName).ToString();
+            using (RegistryKey hklm = root.OpenSubKey(strSubKey))
+            {
+                return hklm.GetValue(strName).ToString();
+            }
         }
     }
 }

@@ -84,6 +84,24 @@ namespace evveVo.Tests
         }
 
         [Fact]
+        public void getMD5HashFromFileReadsAFileThatIsOpen()
+        {
+            string strFile = Path.GetTempFileName();
+            try
+            {
+                using (new FileStream(strFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    Assert.NotEqual("", pubfunc.getMD5HashFromFile(strFile));
+                }
+                Assert.Equal("", pubfunc.getMD5HashFromFile(strFile + ".missing"));
+            }
+            finally
+            {
+                File.Delete(strFile);
+            }
+        }
+
+        [Fact]
         public void getDtFromXMLStringGivesTheRowsOrNull()
         {
             string strXml = "<" + StringDecoder.Decode(130) + "><r><name>a.exe</name></r><r><name>b.dll</name></r></" + StringDecoder.Decode(130) + ">";
