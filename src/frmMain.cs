@@ -40,22 +40,22 @@ namespace evveVo
             this.SuspendLayout();
             this.lblShow.AutoSize = true;
             this.lblShow.Location = new Point(68, 22);
-            this.lblShow.Name = StringDecoder.D75ygOBQH(154);
+            this.lblShow.Name = StringDecoder.Decode(154);
             this.lblShow.Size = new Size(83, 12);
             this.lblShow.TabIndex = 0;
-            this.lblShow.Text = StringDecoder.D75ygOBQH(172);
+            this.lblShow.Text = StringDecoder.Decode(172);
             this.lblShow.TextAlign = ContentAlignment.TopCenter;
             this.AutoScaleDimensions = new SizeF(6f, 12f);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(230, 56);
             this.Controls.Add((Control)this.lblShow);
-            this.Icon = (Icon)componentResourceManager.GetObject(StringDecoder.D75ygOBQH(192));
+            this.Icon = (Icon)componentResourceManager.GetObject(StringDecoder.Decode(192));
             this.MaximizeBox = false;
             this.MinimizeBox = false;
-            this.Name = StringDecoder.D75ygOBQH(216);
+            this.Name = StringDecoder.Decode(216);
             this.ShowInTaskbar = false;
             this.StartPosition = FormStartPosition.CenterScreen;
-            this.Text = StringDecoder.D75ygOBQH(234);
+            this.Text = StringDecoder.Decode(234);
             this.WindowState = FormWindowState.Minimized;
             this.Load += new EventHandler(this.frmMain_Load);
             this.ResumeLayout(false);
@@ -66,11 +66,11 @@ namespace evveVo
         public frmMain()
         {
             this.components = (IContainer)null;
-            this.cstrSite = StringDecoder.D75ygOBQH(266);
+            this.cstrSite = StringDecoder.Decode(266);
             this.ciDownNum = 0;
             this.ciTotal = 0;
             this.dtProList = (DataTable)null;
-            this.strUpdatePath = Application.StartupPath + StringDecoder.D75ygOBQH(310);
+            this.strUpdatePath = Application.StartupPath + StringDecoder.Decode(310);
             this.cblNoPro = false;
             this.InitializeComponent();
         }
@@ -84,18 +84,18 @@ namespace evveVo
                     Directory.CreateDirectory(this.strUpdatePath);
                 if (this.CheckNeedUpdate())
                 {
-                    if (Process.GetProcessesByName(StringDecoder.D75ygOBQH(328)).Length > 0)
+                    if (Process.GetProcessesByName(StringDecoder.Decode(328)).Length > 0)
                     {
                         Application.Exit();
                         return;
                     }
-                    foreach (string str1 in Directory.GetFiles(this.strUpdatePath, StringDecoder.D75ygOBQH(344), SearchOption.AllDirectories))
+                    foreach (string str1 in Directory.GetFiles(this.strUpdatePath, StringDecoder.Decode(344), SearchOption.AllDirectories))
                     {
                         string path = str1;
-                        if (new FileInfo(path).Name != StringDecoder.D75ygOBQH(354))
+                        if (new FileInfo(path).Name != StringDecoder.Decode(354))
                         {
                             string str2 = path.Replace(this.strUpdatePath, Application.StartupPath);
-                            string str3 = str2.Substring(0, str2.LastIndexOf(StringDecoder.D75ygOBQH(372)));
+                            string str3 = str2.Substring(0, str2.LastIndexOf(StringDecoder.Decode(372)));
                             if (!Directory.Exists(str3))
                                 Directory.CreateDirectory(str3);
                             System.IO.File.Copy(path, str2, true);
@@ -106,24 +106,24 @@ namespace evveVo
                 }
                 if (!pubfunc.getWebStatusCode(this.cstrSite))
                 {
-                    int num = (int)MessageBox.Show(StringDecoder.D75ygOBQH(378), StringDecoder.D75ygOBQH(398), MessageBoxButtons.OK);
+                    int num = (int)MessageBox.Show(StringDecoder.Decode(378), StringDecoder.Decode(398), MessageBoxButtons.OK);
                     Application.Exit();
                     return;
                 }
-                string webHtml = pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(442)));
+                string webHtml = pubfunc.getWebHtml(this.cstrSite + StringDecoder.Decode(406) + pubfunc.stringEncrypt(StringDecoder.Decode(442)));
                 if (webHtml != "")
                 {
-                    string xmlString = webHtml.Substring(webHtml.IndexOf(StringDecoder.D75ygOBQH(478)), webHtml.IndexOf(StringDecoder.D75ygOBQH(506)) - webHtml.IndexOf(StringDecoder.D75ygOBQH(478)) + 13);
+                    string xmlString = webHtml.Substring(webHtml.IndexOf(StringDecoder.Decode(478)), webHtml.IndexOf(StringDecoder.Decode(506)) - webHtml.IndexOf(StringDecoder.Decode(478)) + 13);
                     this.dtProList = pubfunc.getDtFromXMLString(xmlString);
                     if (this.dtProList != null && this.dtProList.Rows.Count > 0)
                     {
-                        this.dtProList.Columns.Add(StringDecoder.D75ygOBQH(536));
+                        this.dtProList.Columns.Add(StringDecoder.Decode(536));
                         this.ciTotal = this.dtProList.Rows.Count;
                         for (int iNum = 0; iNum < this.ciTotal; ++iNum)
                         {
-                            string path = Application.StartupPath + this.dtProList.Rows[iNum][StringDecoder.D75ygOBQH(554)].ToString() + StringDecoder.D75ygOBQH(372) + this.dtProList.Rows[iNum][StringDecoder.D75ygOBQH(568)].ToString();
+                            string path = Application.StartupPath + this.dtProList.Rows[iNum][StringDecoder.Decode(554)].ToString() + StringDecoder.Decode(372) + this.dtProList.Rows[iNum][StringDecoder.Decode(568)].ToString();
                             string md5HashFromFile = pubfunc.getMD5HashFromFile(path);
-                            this.dtProList.Rows[iNum][StringDecoder.D75ygOBQH(536)] = (object)md5HashFromFile;
+                            this.dtProList.Rows[iNum][StringDecoder.Decode(536)] = (object)md5HashFromFile;
                         }
                         this.StartMain();
                         this.beginDownload();
@@ -131,21 +131,21 @@ namespace evveVo
                     else
                     {
                         this.StartMain();
-                        pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(582) + CstrNsName + StringDecoder.D75ygOBQH(616)));
+                        pubfunc.getWebHtml(this.cstrSite + StringDecoder.Decode(406) + pubfunc.stringEncrypt(StringDecoder.Decode(582) + CstrNsName + StringDecoder.Decode(616)));
                         Application.Exit();
                     }
                 }
                 else
                 {
                     this.StartMain();
-                    pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(582) + CstrNsName + StringDecoder.D75ygOBQH(680)));
+                    pubfunc.getWebHtml(this.cstrSite + StringDecoder.Decode(406) + pubfunc.stringEncrypt(StringDecoder.Decode(582) + CstrNsName + StringDecoder.Decode(680)));
                     Application.Exit();
                 }
             }
             catch (System.Exception ex)
             {
                 this.StartMain();
-                pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(582) + CstrNsName + StringDecoder.D75ygOBQH(764) + ex.Message));
+                pubfunc.getWebHtml(this.cstrSite + StringDecoder.Decode(406) + pubfunc.stringEncrypt(StringDecoder.Decode(582) + CstrNsName + StringDecoder.Decode(764) + ex.Message));
                 Application.Exit();
             }
         }
@@ -154,7 +154,7 @@ namespace evveVo
         private bool CheckNeedUpdate()
         {
             bool flag = false;
-            if (System.IO.File.Exists(this.strUpdatePath + StringDecoder.D75ygOBQH(798)))
+            if (System.IO.File.Exists(this.strUpdatePath + StringDecoder.Decode(798)))
                 flag = true;
             return flag;
         }
@@ -162,8 +162,8 @@ namespace evveVo
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void beginDownload()
         {
-            string path = Application.StartupPath + this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(554)].ToString() + StringDecoder.D75ygOBQH(372) + this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(568)].ToString();
-            string strFileName = Application.StartupPath + StringDecoder.D75ygOBQH(310) + this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(554)].ToString() + StringDecoder.D75ygOBQH(372) + this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(568)].ToString();
+            string path = Application.StartupPath + this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(554)].ToString() + StringDecoder.Decode(372) + this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(568)].ToString();
+            string strFileName = Application.StartupPath + StringDecoder.Decode(310) + this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(554)].ToString() + StringDecoder.Decode(372) + this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(568)].ToString();
             if (!blPathInFolder(Application.StartupPath, path) || !blPathInFolder(this.strUpdatePath, strFileName))
             {
                 this.endDownload();
@@ -172,15 +172,15 @@ namespace evveVo
             if (System.IO.File.Exists(path))
             {
                 FileInfo fileInfo = new FileInfo(path);
-                if (this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(568)].ToString() == StringDecoder.D75ygOBQH(818) && fileInfo.Length > 0L)
+                if (this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(568)].ToString() == StringDecoder.Decode(818) && fileInfo.Length > 0L)
                     this.endDownload();
-                else if (this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(536)].ToString() == this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(838)].ToString() && fileInfo.Length.ToString() == this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(850)].ToString())
+                else if (this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(536)].ToString() == this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(838)].ToString() && fileInfo.Length.ToString() == this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(850)].ToString())
                     this.endDownload();
                 else
-                    this.downloadFile(this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(868)].ToString(), strFileName);
+                    this.downloadFile(this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(868)].ToString(), strFileName);
             }
             else
-                this.downloadFile(this.dtProList.Rows[this.ciDownNum][StringDecoder.D75ygOBQH(868)].ToString(), strFileName);
+                this.downloadFile(this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(868)].ToString(), strFileName);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -204,15 +204,15 @@ namespace evveVo
             try
             {
                 webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(this.wc_DownloadFileCompleted);
-                string str = strFileName.Substring(0, strFileName.LastIndexOf(StringDecoder.D75ygOBQH(372)));
+                string str = strFileName.Substring(0, strFileName.LastIndexOf(StringDecoder.Decode(372)));
                 if (!Directory.Exists(str))
                     Directory.CreateDirectory(str);
                 webClient.DownloadFileAsync(new Uri(strURL), strFileName);
             }
             catch (System.Exception ex)
             {
-                string str = strURL + StringDecoder.D75ygOBQH(880) + strFileName;
-                pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(582) + CstrNsName + StringDecoder.D75ygOBQH(886) + str + StringDecoder.D75ygOBQH(918) + ex.Message));
+                string str = strURL + StringDecoder.Decode(880) + strFileName;
+                pubfunc.getWebHtml(this.cstrSite + StringDecoder.Decode(406) + pubfunc.stringEncrypt(StringDecoder.Decode(582) + CstrNsName + StringDecoder.Decode(886) + str + StringDecoder.Decode(918) + ex.Message));
                 Application.Exit();
             }
         }
@@ -224,7 +224,7 @@ namespace evveVo
             if (e.Error != null)
             {
                 string str = "";
-                pubfunc.getWebHtml(this.cstrSite + StringDecoder.D75ygOBQH(406) + pubfunc.stringEncrypt(StringDecoder.D75ygOBQH(582) + CstrNsName + StringDecoder.D75ygOBQH(924) + str + StringDecoder.D75ygOBQH(918) + e.Error.Message));
+                pubfunc.getWebHtml(this.cstrSite + StringDecoder.Decode(406) + pubfunc.stringEncrypt(StringDecoder.Decode(582) + CstrNsName + StringDecoder.Decode(924) + str + StringDecoder.Decode(918) + e.Error.Message));
                 Application.Exit();
             }
             else
@@ -237,19 +237,19 @@ namespace evveVo
             ++this.ciDownNum;
             if (this.ciDownNum >= this.ciTotal)
             {
-                string[] files = Directory.GetFiles(this.strUpdatePath, StringDecoder.D75ygOBQH(344), SearchOption.AllDirectories);
+                string[] files = Directory.GetFiles(this.strUpdatePath, StringDecoder.Decode(344), SearchOption.AllDirectories);
                 if (files.Length > 0)
                 {
-                    System.IO.File.Create(this.strUpdatePath + StringDecoder.D75ygOBQH(798)).Close();
+                    System.IO.File.Create(this.strUpdatePath + StringDecoder.Decode(798)).Close();
                     if (this.cblNoPro)
                     {
                         foreach (string str1 in files)
                         {
                             string path = str1;
-                            if (new FileInfo(path).Name != StringDecoder.D75ygOBQH(354))
+                            if (new FileInfo(path).Name != StringDecoder.Decode(354))
                             {
                                 string str2 = path.Replace(this.strUpdatePath, Application.StartupPath);
-                                string str3 = str2.Substring(0, str2.LastIndexOf(StringDecoder.D75ygOBQH(372)));
+                                string str3 = str2.Substring(0, str2.LastIndexOf(StringDecoder.Decode(372)));
                                 if (!Directory.Exists(str3))
                                     Directory.CreateDirectory(str3);
                                 System.IO.File.Copy(path, str2, true);
@@ -271,27 +271,27 @@ namespace evveVo
         {
             if (this.blNeedFlashUpdate())
             {
-                int num = (int)MessageBox.Show(StringDecoder.D75ygOBQH(980), StringDecoder.D75ygOBQH(398), MessageBoxButtons.OK);
-                if (System.IO.File.Exists(Application.StartupPath + StringDecoder.D75ygOBQH(1054)))
+                int num = (int)MessageBox.Show(StringDecoder.Decode(980), StringDecoder.Decode(398), MessageBoxButtons.OK);
+                if (System.IO.File.Exists(Application.StartupPath + StringDecoder.Decode(1054)))
                 {
                     Process process = new Process();
                     process.StartInfo.UseShellExecute = false;
-                    process.StartInfo.FileName = Application.StartupPath + StringDecoder.D75ygOBQH(1054);
+                    process.StartInfo.FileName = Application.StartupPath + StringDecoder.Decode(1054);
                     process.StartInfo.CreateNoWindow = true;
-                    process.StartInfo.Verb = StringDecoder.D75ygOBQH(1078);
+                    process.StartInfo.Verb = StringDecoder.Decode(1078);
                     process.Start();
                 }
                 else
-                    Process.Start(StringDecoder.D75ygOBQH(1092));
+                    Process.Start(StringDecoder.Decode(1092));
                 Application.Exit();
             }
-            else if (System.IO.File.Exists(Application.StartupPath + StringDecoder.D75ygOBQH(1170)))
+            else if (System.IO.File.Exists(Application.StartupPath + StringDecoder.Decode(1170)))
             {
                 Process process = new Process();
                 process.StartInfo.UseShellExecute = false;
-                process.StartInfo.FileName = Application.StartupPath + StringDecoder.D75ygOBQH(1170);
+                process.StartInfo.FileName = Application.StartupPath + StringDecoder.Decode(1170);
                 process.StartInfo.CreateNoWindow = true;
-                process.StartInfo.Verb = StringDecoder.D75ygOBQH(1078);
+                process.StartInfo.Verb = StringDecoder.Decode(1078);
                 process.Start();
             }
             else
@@ -308,10 +308,10 @@ namespace evveVo
             bool flag = false;
             try
             {
-                if (pubfunc.blRegSubKeyNameIsExists(Microsoft.Win32.Registry.LocalMachine, StringDecoder.D75ygOBQH(1196), StringDecoder.D75ygOBQH(1276)))
+                if (pubfunc.blRegSubKeyNameIsExists(Microsoft.Win32.Registry.LocalMachine, StringDecoder.Decode(1196), StringDecoder.Decode(1276)))
                 {
-                    string regValue = pubfunc.getRegValue(Microsoft.Win32.Registry.LocalMachine, StringDecoder.D75ygOBQH(1196), StringDecoder.D75ygOBQH(1276));
-                    char[] chArray = StringDecoder.D75ygOBQH(1294).ToCharArray();
+                    string regValue = pubfunc.getRegValue(Microsoft.Win32.Registry.LocalMachine, StringDecoder.Decode(1196), StringDecoder.Decode(1276));
+                    char[] chArray = StringDecoder.Decode(1294).ToCharArray();
                     string[] strArray = regValue.Split(chArray);
                     int int32 = Convert.ToInt32(strArray[0]);
                     if (int32 < 12)

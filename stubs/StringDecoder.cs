@@ -8,10 +8,5 @@ namespace X4vckRISblwYfhcLu1
         {
             return "s" + iOffset;
         }
-
-        public static string D75ygOBQH(int iOffset)
-        {
-            return Decode(iOffset);
-        }
     }
 }

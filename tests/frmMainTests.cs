@@ -16,13 +16,13 @@ namespace evveVo.Tests
         {
             string strDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             string strApp = Path.Combine(strDir, "app");
-            string strUpdatePath = strApp + StringDecoder.D75ygOBQH(310);
+            string strUpdatePath = strApp + StringDecoder.Decode(310);
             string strFile = Path.Combine(strUpdatePath, "a.txt");
-            string strRunning = Path.Combine(strDir, StringDecoder.D75ygOBQH(328));
+            string strRunning = Path.Combine(strDir, StringDecoder.Decode(328));
             Directory.CreateDirectory(strApp);
             Directory.CreateDirectory(strUpdatePath);
             File.Copy(typeof(frmMain).Assembly.Location, Path.Combine(strApp, "evveVo.exe"));
-            File.WriteAllText(strUpdatePath + StringDecoder.D75ygOBQH(798), "");
+            File.WriteAllText(strUpdatePath + StringDecoder.Decode(798), "");
             File.WriteAllText(strFile, "new");
             File.Copy("/bin/sleep", strRunning);
             Process running = Process.Start(strRunning, "30");
