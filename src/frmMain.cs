@@ -8,7 +8,7 @@ using System.Net;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using X4vckRISblwYfhcLu1;
+using App.Strings;
 
 namespace evveVo
 {

@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Xml;
 using Microsoft.Win32;
 using App.Bootstrap;
-using X4vckRISblwYfhcLu1;
+using App.Strings;
 
 namespace evveVo
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using X4vckRISblwYfhcLu1;
+using App.Strings;
 using Xunit;
 
 namespace evveVo.Tests

@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
-using X4vckRISblwYfhcLu1;
+using App.Strings;
 using Xunit;
 
 namespace evveVo.Tests
