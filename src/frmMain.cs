@@ -6,7 +6,6 @@ using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using App.Strings;
 
@@ -24,7 +23,6 @@ namespace evveVo
         private string strUpdatePath;
         private bool cblNoPro;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void Dispose(bool disposing)
         {
             if (disposing && this.components != null)
@@ -32,7 +30,6 @@ namespace evveVo
             base.Dispose(disposing);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void InitializeComponent()
         {
             ComponentResourceManager componentResourceManager = new ComponentResourceManager(typeof(frmMain));
@@ -62,7 +59,6 @@ namespace evveVo
             this.PerformLayout();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public frmMain()
         {
             this.components = (IContainer)null;
@@ -75,7 +71,6 @@ namespace evveVo
             this.InitializeComponent();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void frmMain_Load(object sender, EventArgs e)
         {
             try
@@ -150,7 +145,6 @@ namespace evveVo
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool CheckNeedUpdate()
         {
             bool flag = false;
@@ -159,7 +153,6 @@ namespace evveVo
             return flag;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void beginDownload()
         {
             string path = Application.StartupPath + this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(554)].ToString() + StringDecoder.Decode(372) + this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(568)].ToString();
@@ -183,7 +176,6 @@ namespace evveVo
                 this.downloadFile(this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(868)].ToString(), strFileName);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool blPathInFolder(string strFolder, string strPath)
         {
             try
@@ -197,7 +189,6 @@ namespace evveVo
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void downloadFile(string strURL, string strFileName)
         {
             WebClient webClient = new WebClient();
@@ -217,7 +208,6 @@ namespace evveVo
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             ((WebClient)sender).Dispose();
@@ -231,7 +221,6 @@ namespace evveVo
                 this.endDownload();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void endDownload()
         {
             ++this.ciDownNum;
@@ -266,7 +255,6 @@ namespace evveVo
                 this.beginDownload();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void StartMain()
         {
             if (this.blNeedFlashUpdate())
@@ -302,7 +290,6 @@ namespace evveVo
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool blNeedFlashUpdate()
         {
             bool flag = false;
@@ -327,7 +314,6 @@ namespace evveVo
             return flag;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         static frmMain()
         {
             CstrNsName = MethodBase.GetCurrentMethod().DeclaringType.Namespace;

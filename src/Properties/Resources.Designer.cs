@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Resources;
-using System.Runtime.CompilerServices;
 
 namespace evveVo.Properties
 {
@@ -14,7 +13,6 @@ namespace evveVo.Properties
         private static ResourceManager resourceMan;
         private static CultureInfo resourceCulture;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal Resources()
         {
         }
@@ -22,7 +20,6 @@ namespace evveVo.Properties
         [EditorBrowsable(EditorBrowsableState.Advanced)]
         internal static ResourceManager ResourceManager
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 if (Resources.resourceMan == null)
@@ -37,12 +34,10 @@ namespace evveVo.Properties
         [EditorBrowsable(EditorBrowsableState.Advanced)]
         internal static CultureInfo Culture
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return Resources.resourceCulture;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 Resources.resourceCulture = value;
