@@ -45,7 +45,7 @@ namespace evveVo
             this.AutoScaleDimensions = new SizeF(6f, 12f);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(230, 56);
-            this.Controls.Add((Control)this.lblShow);
+            this.Controls.Add(this.lblShow);
             this.Icon = (Icon)componentResourceManager.GetObject(StringDecoder.Decode(192));
             this.MaximizeBox = false;
             this.MinimizeBox = false;
@@ -61,11 +61,11 @@ namespace evveVo
 
         public frmMain()
         {
-            this.components = (IContainer)null;
+            this.components = null;
             this.cstrSite = StringDecoder.Decode(266);
             this.ciDownNum = 0;
             this.ciTotal = 0;
-            this.dtProList = (DataTable)null;
+            this.dtProList = null;
             this.strUpdatePath = Application.StartupPath + StringDecoder.Decode(310);
             this.cblNoPro = false;
             this.InitializeComponent();
@@ -84,9 +84,8 @@ namespace evveVo
                         Application.Exit();
                         return;
                     }
-                    foreach (string str1 in Directory.GetFiles(this.strUpdatePath, StringDecoder.Decode(344), SearchOption.AllDirectories))
+                    foreach (string path in Directory.GetFiles(this.strUpdatePath, StringDecoder.Decode(344), SearchOption.AllDirectories))
                     {
-                        string path = str1;
                         if (new FileInfo(path).Name != StringDecoder.Decode(354))
                         {
                             string str2 = path.Replace(this.strUpdatePath, Application.StartupPath);
@@ -101,7 +100,7 @@ namespace evveVo
                 }
                 if (!pubfunc.getWebStatusCode(this.cstrSite))
                 {
-                    int num = (int)MessageBox.Show(StringDecoder.Decode(378), StringDecoder.Decode(398), MessageBoxButtons.OK);
+                    MessageBox.Show(StringDecoder.Decode(378), StringDecoder.Decode(398), MessageBoxButtons.OK);
                     Application.Exit();
                     return;
                 }
@@ -118,7 +117,7 @@ namespace evveVo
                         {
                             string path = Application.StartupPath + this.dtProList.Rows[iNum][StringDecoder.Decode(554)].ToString() + StringDecoder.Decode(372) + this.dtProList.Rows[iNum][StringDecoder.Decode(568)].ToString();
                             string md5HashFromFile = pubfunc.getMD5HashFromFile(path);
-                            this.dtProList.Rows[iNum][StringDecoder.Decode(536)] = (object)md5HashFromFile;
+                            this.dtProList.Rows[iNum][StringDecoder.Decode(536)] = md5HashFromFile;
                         }
                         this.StartMain();
                         this.beginDownload();
@@ -147,16 +146,13 @@ namespace evveVo
 
         private bool CheckNeedUpdate()
         {
-            bool flag = false;
-            if (System.IO.File.Exists(this.strUpdatePath + StringDecoder.Decode(798)))
-                flag = true;
-            return flag;
+            return System.IO.File.Exists(this.strUpdatePath + StringDecoder.Decode(798));
         }
 
         private void beginDownload()
         {
             string path = Application.StartupPath + this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(554)].ToString() + StringDecoder.Decode(372) + this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(568)].ToString();
-            string strFileName = Application.StartupPath + StringDecoder.Decode(310) + this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(554)].ToString() + StringDecoder.Decode(372) + this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(568)].ToString();
+            string strFileName = this.strUpdatePath + this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(554)].ToString() + StringDecoder.Decode(372) + this.dtProList.Rows[this.ciDownNum][StringDecoder.Decode(568)].ToString();
             if (!blPathInFolder(Application.StartupPath, path) || !blPathInFolder(this.strUpdatePath, strFileName))
             {
                 this.endDownload();
@@ -232,9 +228,8 @@ namespace evveVo
                     System.IO.File.Create(this.strUpdatePath + StringDecoder.Decode(798)).Close();
                     if (this.cblNoPro)
                     {
-                        foreach (string str1 in files)
+                        foreach (string path in files)
                         {
-                            string path = str1;
                             if (new FileInfo(path).Name != StringDecoder.Decode(354))
                             {
                                 string str2 = path.Replace(this.strUpdatePath, Application.StartupPath);
@@ -259,7 +254,7 @@ namespace evveVo
         {
             if (this.blNeedFlashUpdate())
             {
-                int num = (int)MessageBox.Show(StringDecoder.Decode(980), StringDecoder.Decode(398), MessageBoxButtons.OK);
+                MessageBox.Show(StringDecoder.Decode(980), StringDecoder.Decode(398), MessageBoxButtons.OK);
                 if (System.IO.File.Exists(Application.StartupPath + StringDecoder.Decode(1054)))
                 {
                     Process process = new Process();
@@ -298,10 +293,7 @@ namespace evveVo
                 if (pubfunc.blRegSubKeyNameIsExists(Microsoft.Win32.Registry.LocalMachine, StringDecoder.Decode(1196), StringDecoder.Decode(1276)))
                 {
                     string regValue = pubfunc.getRegValue(Microsoft.Win32.Registry.LocalMachine, StringDecoder.Decode(1196), StringDecoder.Decode(1276));
-                    char[] chArray = StringDecoder.Decode(1294).ToCharArray();
-                    string[] strArray = regValue.Split(chArray);
-                    int int32 = Convert.ToInt32(strArray[0]);
-                    if (int32 < 12)
+                    if (Convert.ToInt32(regValue.Split(StringDecoder.Decode(1294).ToCharArray())[0]) < 12)
                         flag = true;
                 }
                 else
