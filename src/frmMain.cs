@@ -88,11 +88,11 @@ namespace evveVo
                     {
                         if (new FileInfo(path).Name != StringDecoder.Decode(354))
                         {
-                            string str2 = path.Replace(this.strUpdatePath, Application.StartupPath);
-                            string str3 = str2.Substring(0, str2.LastIndexOf(StringDecoder.Decode(372)));
-                            if (!Directory.Exists(str3))
-                                Directory.CreateDirectory(str3);
-                            System.IO.File.Copy(path, str2, true);
+                            string strFilePath = path.Replace(this.strUpdatePath, Application.StartupPath);
+                            string strDirPath = strFilePath.Substring(0, strFilePath.LastIndexOf(StringDecoder.Decode(372)));
+                            if (!Directory.Exists(strDirPath))
+                                Directory.CreateDirectory(strDirPath);
+                            System.IO.File.Copy(path, strFilePath, true);
                         }
                     }
                     Directory.Delete(this.strUpdatePath, true);
@@ -191,9 +191,9 @@ namespace evveVo
             try
             {
                 webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(this.wc_DownloadFileCompleted);
-                string str = strFileName.Substring(0, strFileName.LastIndexOf(StringDecoder.Decode(372)));
-                if (!Directory.Exists(str))
-                    Directory.CreateDirectory(str);
+                string strDirPath = strFileName.Substring(0, strFileName.LastIndexOf(StringDecoder.Decode(372)));
+                if (!Directory.Exists(strDirPath))
+                    Directory.CreateDirectory(strDirPath);
                 webClient.DownloadFileAsync(new Uri(strURL), strFileName);
             }
             catch (System.Exception ex)
@@ -232,11 +232,11 @@ namespace evveVo
                         {
                             if (new FileInfo(path).Name != StringDecoder.Decode(354))
                             {
-                                string str2 = path.Replace(this.strUpdatePath, Application.StartupPath);
-                                string str3 = str2.Substring(0, str2.LastIndexOf(StringDecoder.Decode(372)));
-                                if (!Directory.Exists(str3))
-                                    Directory.CreateDirectory(str3);
-                                System.IO.File.Copy(path, str2, true);
+                                string strFilePath = path.Replace(this.strUpdatePath, Application.StartupPath);
+                                string strDirPath = strFilePath.Substring(0, strFilePath.LastIndexOf(StringDecoder.Decode(372)));
+                                if (!Directory.Exists(strDirPath))
+                                    Directory.CreateDirectory(strDirPath);
+                                System.IO.File.Copy(path, strFilePath, true);
                             }
                         }
                         Directory.Delete(this.strUpdatePath, true);
@@ -287,23 +287,23 @@ namespace evveVo
 
         private bool blNeedFlashUpdate()
         {
-            bool flag = false;
+            bool bl = false;
             try
             {
                 if (pubfunc.blRegSubKeyNameIsExists(Microsoft.Win32.Registry.LocalMachine, StringDecoder.Decode(1196), StringDecoder.Decode(1276)))
                 {
                     string regValue = pubfunc.getRegValue(Microsoft.Win32.Registry.LocalMachine, StringDecoder.Decode(1196), StringDecoder.Decode(1276));
                     if (Convert.ToInt32(regValue.Split(StringDecoder.Decode(1294).ToCharArray())[0]) < 12)
-                        flag = true;
+                        bl = true;
                 }
                 else
-                    flag = true;
+                    bl = true;
             }
             catch
             {
-                flag = true;
+                bl = true;
             }
-            return flag;
+            return bl;
         }
 
         static frmMain()
